@@ -1,6 +1,6 @@
 using Evdevan.Utils;
-using EvdevanService.Hardware;
-using EvdevanService.REG;
+using Hardware;
+using REG;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -1150,7 +1150,7 @@ namespace EvdevanService
             // key, and at least one of manufacturer, serial number or product string. A hub counts
             // as normal whenever it is connected. "No device" gives unknown, and every other state
             // gives error.
-            if (dev.NodeConnectionInfo.ConnectionStatus == Win32API.UsbConnectionStatus.NoDeviceConnected)
+            if (dev.NodeConnectionInfo.ConnectionStatus == Win32API.UsbConnectionStatus.NoConnected)
             {
                 status = Const.UNKNOWN;
             }

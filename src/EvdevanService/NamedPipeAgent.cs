@@ -202,7 +202,7 @@ namespace EvdevanService
             {
                 try
                 {
-                    m_oMainPipeStream = new NamedPipeServerStream(MAIN_PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    m_oMainPipeStream = new NamedPipeServerStream(MAIN_PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 }
                 catch (Exception e)
                 {
@@ -557,8 +557,8 @@ namespace EvdevanService
             {
                 try
                 {
-                    cc.CommandPipeStream = new NamedPipeServerStream(cc.CommandPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
-                    cc.CallbackPipeStream = new NamedPipeServerStream(cc.CallbackPipeName, PipeDirection.Out, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    cc.CommandPipeStream = new NamedPipeServerStream(cc.CommandPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    cc.CallbackPipeStream = new NamedPipeServerStream(cc.CallbackPipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     cc.CallbackPipeStream.BeginWaitForConnection(o =>
                     {
                         if (Logger.DBG)

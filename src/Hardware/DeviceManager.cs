@@ -440,7 +440,7 @@ namespace Hardware
                 // for as long as the service runs, or the garbage collector can free it. On an
                 // exception, the error is logged and IntPtr.Zero is returned.
                 oret = Win32API.RegisterServiceCtrlHandlerEx(name, callback, IntPtr.Zero);
-                if ((Environment.Is64BitOperatingSystem ? oret.ToInt64() : oret.ToInt32()) == Win32API.INVALID_HANDLE_VALUE)
+                if ((Environment.Is64BitOperatingSystem ? ((IntPtr)oret).ToInt64() : ((IntPtr)oret).ToInt32()) == Win32API.INVALID_HANDLE_VALUE)
                 {
                     if (Logger.DBG)
                     {

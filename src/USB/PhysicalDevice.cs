@@ -5,34 +5,12 @@ using System.Text.RegularExpressions;
 
 namespace USB
 {
-    public class PnPEntityInfo
-    {
-        public string PNPDeviceID { get; set; }
-
-        public string DeviceDescription { get; set; }
-
-        public string Service { get; set; }
-
-        public string Status { get; set; }
-
-        public UInt32 VendorID { get; set; }
-
-        public UInt32 ProductID { get; set; }
-
-        public Guid ClassGuid { get; set; }
-
-        public override string ToString()
-        {
-            return PNPDeviceID + ", DeviceDescription=" + DeviceDescription + ", Service=" + Service + ", Status=" + Status + ", VID=" + VendorID.ToString("X4") + ", PID=" + ProductID.ToString("X4") + ", ClassGuid=" + ClassGuid.ToString();
-        }
-    }
-
     public class WmiUsb
     {
         private ManagementEventWatcher m_oPluginWatcher = null;
         private ManagementEventWatcher m_oPlugoutWatcher = null;
 
-        public static List<PnPEntityInfo> GetPNPDeviceList(ushort vendorID, ushort productID, Guid classGuid)
+        public static List<PnPEntityInfo> GetPNPDeviceList(ushort vendorID = 0, ushort productID = 0, Guid classGuid = default)
         {
             List<PnPEntityInfo> pnpeis = new List<PnPEntityInfo>();
             // The pattern is a WQL LIKE pattern where [_] matches a literal underscore and each _

@@ -141,7 +141,13 @@ namespace Evdevan.Utils
             {
                 stream = new FileStream(outputFile, FileMode.Append);
                 // Reapplies the file's current access rules to the open stream.
-                stream.SetAccessControl(new FileSecurity(outputFile, AccessControlSections.Access));
+                try
+                {
+                    stream.SetAccessControl(new FileSecurity(outputFile, AccessControlSections.Access));
+                }
+                catch (PlatformNotSupportedException)
+                {
+                }
                 writer = new StreamWriter(stream);
                 writer.WriteLine(outstr);
                 writer.Close();
