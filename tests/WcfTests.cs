@@ -41,8 +41,9 @@ namespace Tests
             Assert.Equal("COM1", client.GetAmtConnectPort());
             Assert.Equal(Const.NOTRANSFER, client.GetAmtTransferStatus(0));
             Assert.Equal(Const.UNKNOWN, client.GetAmtTransferStatus(-1));
-            // No key has come since the console port opened.
-            Assert.Equal(Const.NOTRANSFER, client.GetAmtTransferStatus(5));
+            // A second with no key at the console.
+            System.Threading.Thread.Sleep(1100);
+            Assert.Equal(Const.NOTRANSFER, client.GetAmtTransferStatus(1));
             ((IClientChannel)client).Abort();
         }
     }
