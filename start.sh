@@ -56,7 +56,9 @@ EOF
 )
 
 cd "$dir"
-MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$dir/eventlog" \
+# The pipe agent's waits and reads hold thread-pool threads for as long as a client stays; a
+# larger minimum pool keeps WCF replies from queueing behind them.
+MONO_THREADS_PER_CPU=${MONO_THREADS_PER_CPU:-25} MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$dir/eventlog" \
 LD_PRELOAD="$here/stubs/build/libwin32.so $here/stubs/build/libptyioctl.so" \
     mono ./mono-service.exe -l:"$dir/PelreNo.lock" PelreNo.exe &
 service=$!

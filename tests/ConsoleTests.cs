@@ -17,6 +17,12 @@ namespace Tests
         [Fact]
         public void APersonAtTheAmtConsoleRunsCommands()
         {
+            // Keys typed before the console's worker has opened its port are lost.
+            Assert.True(RunningService.WaitFor(() =>
+            {
+                var log = File.ReadAllText(m_oService.DebugLog);
+                return Count(log, "AmtSolAgent.WorkThreadFunction enter") > Count(log, "AmtSolAgent.WorkThreadFunction leave");
+            }, 20000));
             var output = new StringBuilder();
             using (var term = new FileStream(Path.Combine(m_oService.Folder, "COM1.term"), FileMode.Open, FileAccess.ReadWrite))
             {
@@ -60,6 +66,11 @@ namespace Tests
             }
             Assert.True(RunningService.WaitFor(() => Directory.GetFiles(Path.Combine(m_oService.Folder, "eventlog"), "*", SearchOption.AllDirectories)
                 .Any(f => File.ReadAllText(f).Contains("Command: frobnicate\r\nResult: Unsupported Command.")), 5000));
+        }
+
+        private static int Count(string text, string part)
+        {
+            return (text.Length - text.Replace(part, "").Length) / part.Length;
         }
     }
 }

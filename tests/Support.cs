@@ -42,7 +42,11 @@ namespace Tests
         [OperationContract(IsOneWay = true)] void OnChange(List<UsbStatus> usbTree);
     }
 
-    /// <summary>Collects the trees a WCF listener is sent.</summary>
+    /// <summary>
+    /// Collects the trees a WCF listener is sent, on WCF's own threads: a test thread that waits
+    /// must not be the one that has to take the callback.
+    /// </summary>
+    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class Listener : IServiceCallback
     {
         public readonly BlockingQueue<List<UsbStatus>> Trees = new BlockingQueue<List<UsbStatus>>();
@@ -116,6 +120,9 @@ namespace Tests
 
         public RunningService()
         {
+            // Mono reads its configuration files unsafely when two threads first need them at
+            // once: a channel factory opened here reads what the WCF clients need, on one thread.
+            new DuplexChannelFactory<IServiceCall>(new InstanceContext(new Listener()), new NetTcpBinding(SecurityMode.None), Address).Open();
             var psi = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo.Root, "start.sh") + "\" \"" + Folder + "\"")
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true

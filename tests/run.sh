@@ -7,4 +7,4 @@ dotnet build "$here/tests/Tests.csproj" -v q
 make -s -C "$here/stubs"
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd "$here/tests/bin/Debug/net48"
-MONO_IOMAP=all mono "$runner" Tests.dll -noshadow "$@"
+MONO_THREADS_PER_CPU=25 MONO_IOMAP=all mono "$runner" Tests.dll -noshadow "$@"
