@@ -120,9 +120,6 @@ namespace Tests
 
         public RunningService()
         {
-            // Mono reads its configuration files unsafely when two threads first need them at
-            // once: a channel factory opened here reads what the WCF clients need, on one thread.
-            new DuplexChannelFactory<IServiceCall>(new InstanceContext(new Listener()), new NetTcpBinding(SecurityMode.None), Address).Open();
             var psi = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo.Root, "start.sh") + "\" \"" + Folder + "\"")
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
@@ -134,6 +131,11 @@ namespace Tests
             m_oProcess.BeginErrorReadLine();
             Assert.True(WaitFor(() => File.Exists(DebugLog) && File.ReadAllText(DebugLog).Contains("ServiceMain.OnStart leave"), 90000),
                 "the service did not start: " + Output);
+            // Mono's WCF is not safe to set up from two threads at once (configuration files,
+            // binary encoding): one call here sets it up in both processes before the tests.
+            var client = Connect();
+            Assert.Equal(0, client.KeepAlive());
+            ((IClientChannel)client).Abort();
         }
 
         public string DebugLog { get { return Path.Combine(Folder, "debug.log"); } }

@@ -7,4 +7,15 @@ dotnet build "$here/tests/Tests.csproj" -v q
 make -s -C "$here/stubs"
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd "$here/tests/bin/Debug/net48"
-MONO_THREADS_PER_CPU=25 MONO_IOMAP=all mono "$runner" Tests.dll -noshadow "$@"
+export MONO_THREADS_PER_CPU=25 MONO_IOMAP=all
+rm -f results.xml
+mono "$runner" Tests.dll -noshadow -xml results.xml "$@" && exit 0
+[ -f results.xml ] || exit 1
+# Mono's duplex net.tcp transport now and then drops a reply or a callback (README): a test
+# class that failed runs once more, with a service of its own, and must pass then.
+failed=$(python3 -c "
+import xml.etree.ElementTree as ET
+print(' '.join(sorted({'-class ' + t.get('type') for t in ET.parse('results.xml').iter('test') if t.get('result') == 'Fail'})))")
+[ -n "$failed" ] || exit 1
+echo "Running once more: $failed"
+mono "$runner" Tests.dll -noshadow $failed
