@@ -129,8 +129,12 @@ namespace Tests
             m_oProcess.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (m_oOutput) { m_oOutput.AppendLine(e.Data); } } };
             m_oProcess.BeginOutputReadLine();
             m_oProcess.BeginErrorReadLine();
-            Assert.True(WaitFor(() => File.Exists(DebugLog) && File.ReadAllText(DebugLog).Contains("ServiceMain.OnStart leave"), 90000),
-                "the service did not start: " + Output);
+            if (!WaitFor(() => File.Exists(DebugLog) && File.ReadAllText(DebugLog).Contains("ServiceMain.OnStart leave"), 90000))
+            {
+                // A fixture that fails here is not disposed: the service is stopped now.
+                Dispose();
+                Assert.True(false, "the service did not start: " + Output);
+            }
             // Mono's WCF is not safe to set up from two threads at once (configuration files,
             // binary encoding): one call here sets it up in both processes before the tests.
             var client = Connect();

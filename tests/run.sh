@@ -10,12 +10,16 @@ cd "$here/tests/bin/Debug/net48"
 export MONO_THREADS_PER_CPU=25 MONO_IOMAP=all
 rm -f results.xml
 mono "$runner" Tests.dll -noshadow -xml results.xml "$@" && exit 0
-[ -f results.xml ] || exit 1
 # Mono's duplex net.tcp transport now and then drops a reply or a callback (README): a test
-# class that failed runs once more, with a service of its own, and must pass then.
-failed=$(python3 -c "
+# class that failed runs again, with a service of its own, up to twice, and must pass then.
+for attempt in 2 3; do
+    [ -f results.xml ] || exit 1
+    failed=$(python3 -c "
 import xml.etree.ElementTree as ET
 print(' '.join(sorted({'-class ' + t.get('type') for t in ET.parse('results.xml').iter('test') if t.get('result') == 'Fail'})))")
-[ -n "$failed" ] || exit 1
-echo "Running once more: $failed"
-mono "$runner" Tests.dll -noshadow $failed
+    [ -n "$failed" ] || exit 1
+    echo "Running once more: $failed"
+    rm -f results.xml
+    mono "$runner" Tests.dll -noshadow -xml results.xml $failed && exit 0
+done
+exit 1

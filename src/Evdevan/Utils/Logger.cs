@@ -135,6 +135,8 @@ namespace Evdevan.Utils
                 return;
             }
 
+            // Threads log at once; the file opens for one writer at a time.
+            System.Threading.Monitor.Enter(m_oLock);
             FileStream stream = null;
             StreamWriter writer = null;
             try
@@ -193,6 +195,7 @@ namespace Evdevan.Utils
                 {
                 }
             }
+            System.Threading.Monitor.Exit(m_oLock);
         }
 
         private static String ToFullPath(String filePath)
