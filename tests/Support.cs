@@ -164,9 +164,21 @@ namespace Tests
 
         public IServiceCall Connect(IServiceCallback callback = null)
         {
-            var factory = new DuplexChannelFactory<IServiceCall>(new InstanceContext(callback ?? new Listener()),
-                new NetTcpBinding(SecurityMode.None), Address);
-            return factory.CreateChannel();
+            // Mono's server now and then never answers a new connection's preamble, and Mono's
+            // client then waits with no end: such a connection is given up and made again.
+            for (int attempt = 1; ; attempt++)
+            {
+                var factory = new DuplexChannelFactory<IServiceCall>(new InstanceContext(callback ?? new Listener()),
+                    new NetTcpBinding(SecurityMode.None), Address);
+                var channel = factory.CreateChannel();
+                var open = System.Threading.Tasks.Task.Run(() => ((IClientChannel)channel).Open());
+                if (open.Wait(15000) || attempt == 3)
+                {
+                    open.Wait();
+                    return channel;
+                }
+                ((IClientChannel)channel).Abort();
+            }
         }
 
         public void Dispose()

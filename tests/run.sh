@@ -9,7 +9,7 @@ runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.
 cd "$here/tests/bin/Debug/net48"
 export MONO_THREADS_PER_CPU=25 MONO_IOMAP=all
 rm -f results.xml
-mono "$runner" Tests.dll -noshadow -xml results.xml "$@" && exit 0
+timeout 1200 mono "$runner" Tests.dll -noshadow -xml results.xml "$@" && exit 0
 # Mono's duplex net.tcp transport now and then drops a reply or a callback (README): a test
 # class that failed runs again, with a service of its own, up to twice, and must pass then.
 for attempt in 2 3; do
@@ -20,6 +20,6 @@ print(' '.join(sorted({'-class ' + t.get('type') for t in ET.parse('results.xml'
     [ -n "$failed" ] || exit 1
     echo "Running once more: $failed"
     rm -f results.xml
-    mono "$runner" Tests.dll -noshadow -xml results.xml $failed && exit 0
+    timeout 900 mono "$runner" Tests.dll -noshadow -xml results.xml $failed && exit 0
 done
 exit 1
