@@ -218,7 +218,7 @@ static struct node *find_node(int kinds, const char *chain)
 static void refresh(void)
 {
     const char *path = getenv("EVDEVAN_USB_DEVICES");
-    struct node old[MAX_NODES];
+    static struct node old[MAX_NODES];
     int old_count = node_count;
     struct stat st;
     char line[1024];
@@ -477,7 +477,7 @@ int DeviceIoControl(void *device, int code, void *in, int in_size, void *out, in
             ret = fail(ERROR_NOT_SUPPORTED);
         }
     } else {
-        refresh();
+        /* The list was read when the handle was made; one enumeration sees one list. */
         if (h->kind == CONTROLLER) {
             char name[CHAIN_SIZE + 8];
             snprintf(name, sizeof(name), "hub#%s", h->chain);

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
@@ -18,9 +19,11 @@ namespace Tests
             return tree.SelectMany(x => new[] { x }.Concat(Flatten(x.Childs)));
         }
 
-        /// <summary>Waits for the given lines, in order, in the output written since mark.</summary>
-        private void AssertOutput(int mark, params string[] lines)
+        /// <summary>Runs the calls, then waits for the given lines, in order, in the output they wrote.</summary>
+        private void AssertOutput(Action calls, params string[] lines)
         {
+            int mark = m_oService.OutputLength;
+            calls();
             bool found = RunningService.WaitFor(() =>
             {
                 var text = m_oService.OutputSince(mark);
@@ -73,13 +76,10 @@ namespace Tests
         public void ASoftResetDisablesAndEnablesTheDevice()
         {
             var client = m_oService.Connect();
-            int mark = m_oService.OutputLength;
-            Assert.Equal(0, client.UsbSoftReset(1));
-            AssertOutput(mark, "USB 1-1 USB\\VID_046D&PID_C31C\\1-1: disabled", "USB 1-1 USB\\VID_046D&PID_C31C\\1-1: enabled");
-
-            mark = m_oService.OutputLength;
-            Assert.Equal(0, client.UsbSoftResetByPortChain("1-2-1"));
-            AssertOutput(mark, "USB 1-2-1 USB\\VID_0781&PID_5567\\4C530001: disabled", "USB 1-2-1 USB\\VID_0781&PID_5567\\4C530001: enabled");
+            AssertOutput(() => Assert.Equal(0, client.UsbSoftReset(1)),
+                "USB 1-1 USB\\VID_046D&PID_C31C\\1-1: disabled", "USB 1-1 USB\\VID_046D&PID_C31C\\1-1: enabled");
+            AssertOutput(() => Assert.Equal(0, client.UsbSoftResetByPortChain("1-2-1")),
+                "USB 1-2-1 USB\\VID_0781&PID_5567\\4C530001: disabled", "USB 1-2-1 USB\\VID_0781&PID_5567\\4C530001: enabled");
 
             Assert.Equal(1, client.UsbSoftResetByPortChain("1-3"));
             Assert.Equal(1, client.UsbSoftResetByPortChain("1-2"));
@@ -92,15 +92,14 @@ namespace Tests
         public void TheSerialMcuSetsLedsAndCutsPower()
         {
             var client = m_oService.Connect();
-            int mark = m_oService.OutputLength;
-            Assert.Equal(0, client.SetLedStatus(1, Const.LED_FLASH));
-            Assert.Equal(0, client.SetLedStatus(1, Const.LED_OFF));
-            AssertOutput(mark, "COM2: pin 30 flash", "COM2: pin 30 off");
+            AssertOutput(() =>
+            {
+                Assert.Equal(0, client.SetLedStatus(1, Const.LED_FLASH));
+                Assert.Equal(0, client.SetLedStatus(1, Const.LED_OFF));
+            }, "COM2: pin 30 flash", "COM2: pin 30 off");
             Assert.Equal(1, client.SetLedStatus(9, Const.LED_ON));
 
-            mark = m_oService.OutputLength;
-            Assert.Equal(0, client.UsbHardResetByPortChain("1-2-1"));
-            AssertOutput(mark, "COM2: pin 11 off", "COM2: pin 11 on");
+            AssertOutput(() => Assert.Equal(0, client.UsbHardResetByPortChain("1-2-1")), "COM2: pin 11 off", "COM2: pin 11 on");
             Assert.Equal(1, client.UsbHardResetByPortChain("1-3"));
             Assert.Equal(1, client.UsbHardReset(9));
             ((IClientChannel)client).Abort();
@@ -110,13 +109,8 @@ namespace Tests
         public void TheIicMcuSetsLedsAndCutsPower()
         {
             var client = m_oService.Connect();
-            int mark = m_oService.OutputLength;
-            Assert.Equal(0, client.UsbHardReset(3));
-            AssertOutput(mark, "IIC MCU: pin 20 off", "IIC MCU: pin 20 on");
-
-            mark = m_oService.OutputLength;
-            Assert.Equal(0, client.SetLedStatus(2, Const.LED_ON));
-            AssertOutput(mark, "IIC MCU: pin 31 on");
+            AssertOutput(() => Assert.Equal(0, client.UsbHardReset(3)), "IIC MCU: pin 20 off", "IIC MCU: pin 20 on");
+            AssertOutput(() => Assert.Equal(0, client.SetLedStatus(2, Const.LED_ON)), "IIC MCU: pin 31 on");
             ((IClientChannel)client).Abort();
         }
     }

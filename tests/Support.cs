@@ -125,8 +125,9 @@ namespace Tests
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
             };
             m_oProcess = Process.Start(psi);
-            m_oProcess.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (m_oOutput) { m_oOutput.AppendLine(e.Data); } } };
-            m_oProcess.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (m_oOutput) { m_oOutput.AppendLine(e.Data); } } };
+            DataReceivedEventHandler collect = (s, e) => { if (e.Data != null) { lock (m_oOutput) { m_oOutput.AppendLine(e.Data); } } };
+            m_oProcess.OutputDataReceived += collect;
+            m_oProcess.ErrorDataReceived += collect;
             m_oProcess.BeginOutputReadLine();
             m_oProcess.BeginErrorReadLine();
             if (!WaitFor(() => File.Exists(DebugLog) && File.ReadAllText(DebugLog).Contains("ServiceMain.OnStart leave"), 90000))
