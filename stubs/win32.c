@@ -608,7 +608,7 @@ int SetupDiEnumDeviceInfo(void *p, int index, SP_DEVINFO_DATA *info)
     return TRUE;
 }
 
-int SetupDiGetDeviceRegistryProperty(void *p, SP_DEVINFO_DATA info, unsigned property, unsigned type,
+int SetupDiGetDeviceRegistryProperty(void *p, SP_DEVINFO_DATA *info, unsigned property, unsigned type,
                                      char *buffer, unsigned size, void *required)
 {
     static const char *default_desc[] = { "", "USB Host Controller", "USB Root Hub", "", "Generic USB Hub",
@@ -619,7 +619,7 @@ int SetupDiGetDeviceRegistryProperty(void *p, SP_DEVINFO_DATA info, unsigned pro
 
     (void)type; (void)required;
     pthread_mutex_lock(&lock);
-    n = member_node(valid_set(p), info.devInst);
+    n = info ? member_node(valid_set(p), info->devInst) : NULL;
     if (!n) {
         ret = fail(ERROR_NO_MORE_ITEMS);
     } else {
@@ -653,14 +653,14 @@ int SetupDiGetDeviceInstanceId(void *p, SP_DEVINFO_DATA *info, char *buffer, int
     return ret;
 }
 
-int SetupDiSetClassInstallParams(void *p, SP_DEVINFO_DATA *info, SP_PROPCHANGE_PARAMS params, int size)
+int SetupDiSetClassInstallParams(void *p, SP_DEVINFO_DATA *info, SP_PROPCHANGE_PARAMS *params, int size)
 {
     struct devset *set = valid_set(p);
 
-    if (!set || !info || size < (int)sizeof(params) || info->devInst < 0 || info->devInst >= set->count)
+    if (!set || !info || !params || size < (int)sizeof(*params) || info->devInst < 0 || info->devInst >= set->count)
         return fail(ERROR_INVALID_PARAMETER);
     set->params_member = info->devInst;
-    set->params = params;
+    set->params = *params;
     return TRUE;
 }
 

@@ -83,8 +83,8 @@ namespace Tests
 
             Assert.Equal(1, client.UsbSoftResetByPortChain("1-3"));
             Assert.Equal(1, client.UsbSoftResetByPortChain("1-2"));
-            // An id that is not configured has no port chain: the call fails with a fault.
-            Assert.Throws<FaultException>(() => client.UsbSoftReset(9));
+            // An id that is not configured has no port chain: the reset fails with an error code.
+            Assert.Equal(1, client.UsbSoftReset(9));
             ((IClientChannel)client).Abort();
         }
 

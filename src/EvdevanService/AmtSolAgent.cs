@@ -638,9 +638,8 @@ namespace EvdevanService
             }
             else if(buffer[0] == 127 || buffer[0] == 0x08)//Delete
             {
-                // Backspace removes the char left of the cursor; at column 0 it targets index 0,
-                // which is removed only when the line is not empty.
-                int index = curX > 0 ? curX - 1 : curX;
+                // Backspace removes the char left of the cursor; at column 0 there is none.
+                int index = curX - 1;
                 if (index > -1 && index < sbInputBuffer.Length)
                 {
                     sbInputBuffer.Remove(index, 1);

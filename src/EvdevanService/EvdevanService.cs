@@ -25,9 +25,12 @@ namespace EvdevanService
 
         public static EvdevanService GetInstance()
         {
-            if (m_oInstance == null)
+            lock(m_oDataLock)
             {
-                m_oInstance = new EvdevanService();
+                if (m_oInstance == null)
+                {
+                    m_oInstance = new EvdevanService();
+                }
             }
             return m_oInstance;
         }
@@ -104,10 +107,9 @@ namespace EvdevanService
                 string portChain = string.Empty;
                 lock(m_oDataLock)
                 {
-                    // GetUsbCfg is dereferenced without a null check, so an unknown devicesID
-                    // throws here instead of returning an error code. When m_oCfg is null,
-                    // portChain is null.
-                    portChain = m_oCfg?.GetUsbCfg(devicesID).PhysicalPath;
+                    // An unknown devicesID, or a null m_oCfg, leaves portChain null, and the reset
+                    // then fails with an error code.
+                    portChain = m_oCfg?.GetUsbCfg(devicesID)?.PhysicalPath;
                 }
                 if (DeviceManager.Reset(DeviceManager.GetUsbDeviceByPortChain(null, portChain), true, true))
                 {
@@ -791,9 +793,14 @@ namespace EvdevanService
                 }
                 else
                 {
-                    // m_oCallbacks is iterated here without lock(this), while register and
-                    // unregister change it under that lock.
-                    foreach (var sc in m_oCallbacks)
+                    // Register and unregister change m_oCallbacks under lock(this), so a copy
+                    // taken under that lock is iterated.
+                    List<ServiceCall> callbacks = null;
+                    lock(this)
+                    {
+                        callbacks = new List<ServiceCall>(m_oCallbacks);
+                    }
+                    foreach (var sc in callbacks)
                     {
                         if (sc != null)
                         {
@@ -961,15 +968,15 @@ namespace EvdevanService
 
         public void ClearPnPEntityInfos()
         {
-            lock(m_oUsbEntityInfos)
+            lock(m_oDataLock)
             {
                 m_oUsbEntityInfos.Clear();
             }
         }
 
         /// <summary>
-        /// This is called under m_oDataLock from RefreshUsbStatus. ClearPnPEntityInfos locks the
-        /// list itself instead.
+        /// This is called under m_oDataLock from RefreshUsbStatus, the lock that
+        /// ClearPnPEntityInfos takes too.
         /// </summary>
         public bool IsDeviceChanged(List<PnPEntityInfo> pnpeis)
         {

@@ -270,7 +270,7 @@ namespace Hardware
                     };
                     // A device whose property cannot be read is skipped; this does not end the
                     // search.
-                    if (!Win32API.SetupDiGetDeviceRegistryProperty(hDevInfo, devInfoData, reg, 0, driverKeyBuf, (uint)driverKeyBuf.Capacity, IntPtr.Zero))
+                    if (!Win32API.SetupDiGetDeviceRegistryProperty(hDevInfo, ref devInfoData, reg, 0, driverKeyBuf, (uint)driverKeyBuf.Capacity, IntPtr.Zero))
                     {
                         continue;
                     }
@@ -289,7 +289,7 @@ namespace Hardware
                     {
                         Capacity = 1000
                     };
-                    if (!Win32API.SetupDiGetDeviceRegistryProperty(hDevInfo, devInfoData, reg, 0, driverKeyBuf, (uint)driverKeyBuf.Capacity, IntPtr.Zero))
+                    if (!Win32API.SetupDiGetDeviceRegistryProperty(hDevInfo, ref devInfoData, reg, 0, driverKeyBuf, (uint)driverKeyBuf.Capacity, IntPtr.Zero))
                     {
                         continue;
                     }
@@ -391,7 +391,7 @@ namespace Hardware
                 // The property-change parameters must be attached to the element before
                 // DIF_PROPERTYCHANGE is invoked. If attaching fails, the installer is never called
                 // and false is returned.
-                if (Win32API.SetupDiSetClassInstallParams(devInfo, ref devInfoData, propChage, System.Runtime.InteropServices.Marshal.SizeOf(propChage)))
+                if (Win32API.SetupDiSetClassInstallParams(devInfo, ref devInfoData, ref propChage, System.Runtime.InteropServices.Marshal.SizeOf(propChage)))
                 {
                     oret = Win32API.SetupDiCallClassInstaller(Win32API.DIF_PROPERTYCHANGE, devInfo, ref devInfoData);
                     if (!oret && Logger.DBG)
@@ -440,7 +440,7 @@ namespace Hardware
                 // for as long as the service runs, or the garbage collector can free it. On an
                 // exception, the error is logged and IntPtr.Zero is returned.
                 oret = Win32API.RegisterServiceCtrlHandlerEx(name, callback, IntPtr.Zero);
-                if ((Environment.Is64BitOperatingSystem ? ((IntPtr)oret).ToInt64() : ((IntPtr)oret).ToInt32()) == Win32API.INVALID_HANDLE_VALUE)
+                if ((Environment.Is64BitOperatingSystem ? ((IntPtr)oret).ToInt64() : ((IntPtr)oret).ToInt32()) == 0)
                 {
                     if (Logger.DBG)
                     {
@@ -481,7 +481,7 @@ namespace Hardware
                 // DEVICE_NOTIFY_SERVICE_HANDLE (1) plus DEVICE_NOTIFY_ALL_INTERFACE_CLASSES (4),
                 // so the handle must be a service status handle, not a window.
                 oret = Win32API.RegisterDeviceNotification(sshStatusHandle, DBI, DBT_DEVTYP_DEVICEINTERFACE);
-                if ((Environment.Is64BitOperatingSystem ? oret.ToInt64() : oret.ToInt32()) == Win32API.INVALID_HANDLE_VALUE)
+                if ((Environment.Is64BitOperatingSystem ? oret.ToInt64() : oret.ToInt32()) == 0)
                 {
                     if (Logger.DBG)
                     {

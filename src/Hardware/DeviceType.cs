@@ -129,6 +129,7 @@ namespace Hardware
             DevicePath = string.Empty;
             DriverKey = string.Empty;
             DeviceDescription = string.Empty;
+            ContainerID = string.Empty;
 
             IsHub = false;
             // -1 marks a port number that has not been set, as in the initial value.

@@ -63,8 +63,8 @@ namespace Hardware
 
                 Win32API.SpDeviceInterfaceDetailData deviceInterfaceDetailData = new Win32API.SpDeviceInterfaceDetailData();
                 // The detail struct cbSize must be the fixed header size SetupAPI expects, not the
-                // marshalled size: 8 on 64-bit, 4 plus one character on 32-bit.
-                deviceInterfaceDetailData.cbSize = (Environment.Is64BitOperatingSystem) ? (8) : (4 + Marshal.SystemDefaultCharSize);
+                // marshalled size: 8 in a 64-bit process, 4 plus one character in a 32-bit one.
+                deviceInterfaceDetailData.cbSize = (Environment.Is64BitProcess) ? (8) : (4 + Marshal.SystemDefaultCharSize);
 
                 Win32API.SpDeviInfoData pDeviInfoData = new Win32API.SpDeviInfoData();
                 pDeviInfoData.cbSize = Marshal.SizeOf(typeof(Win32API.SpDeviInfoData));
@@ -83,16 +83,16 @@ namespace Hardware
                     StringBuilder sb = new StringBuilder() { Capacity = 1000 };
                     // The friendly name is preferred; the device description is used only when no
                     // friendly name is set.
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, pDeviInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDeviInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         rootHub.DeviceDescription = sb.ToString();
                     }
-                    else if (Win32API.SetupDiGetDeviceRegistryProperty(h, pDeviInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    else if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDeviInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         rootHub.DeviceDescription = sb.ToString();
                     }
 
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, pDeviInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDeviInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         rootHub.DriverKey = sb.ToString();
                     }
@@ -403,9 +403,9 @@ namespace Hardware
                         Logger.Dbg(TAG, "CreateDevCore debug|InterfaceSubClass" +
                         ", ptr=" + ptrUsbConfigurationDescriptor);
                     }
-                    // HID descriptors are read only for interface class 3, and the loop count is
-                    // taken from bInterfaceSubClass, not from a descriptor count.
-                    for (int isci = 0; usbInterfaceDescriptor.bInterfaceClass == 3 && isci < usbInterfaceDescriptor.bInterfaceSubClass && FitsInBuffer(ptrUsbConfigurationDescriptor, typeof(Win32API.HidDescriptor), dataEnd); isci++)
+                    // HID descriptors are read only for interface class 3, which carries one
+                    // whatever its bInterfaceSubClass (0 unless it is a boot device).
+                    for (int isci = 0; usbInterfaceDescriptor.bInterfaceClass == 3 && isci < 1 && FitsInBuffer(ptrUsbConfigurationDescriptor, typeof(Win32API.HidDescriptor), dataEnd); isci++)
                     {
                         if (Logger.DBG)
                         {
@@ -758,19 +758,19 @@ namespace Hardware
                     break;
                 }
 
-                if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, pDeviInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero) &&
+                if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero) &&
                     (driverKeyName.Equals(sb.ToString(), StringComparison.CurrentCultureIgnoreCase) == true))
                 {
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, pDeviInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         devCore.DeviceDescription = sb.ToString();
                     }
-                    else if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, pDeviInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    else if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         devCore.DeviceDescription = sb.ToString();
                     }
 
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, pDeviInfoData, Win32API.SPDRP_LOCATION_INFORMATION, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_LOCATION_INFORMATION, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         devCore.LocationInformation = sb.ToString();
                     }

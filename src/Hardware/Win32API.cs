@@ -178,7 +178,7 @@ namespace Hardware
         /// DllImport (setupapi) SetupDiGetDeviceRegistryProperty
         /// </summary>
         [DllImport("setupapi.dll", SetLastError = true)]
-        public static extern bool SetupDiGetDeviceRegistryProperty(IntPtr lpInfoSet, SpDeviInfoData DeviceInfoData, uint Property, uint PropertyRegDataType, StringBuilder PropertyBuffer, uint PropertyBufferSize, IntPtr RequiredSize);
+        public static extern bool SetupDiGetDeviceRegistryProperty(IntPtr lpInfoSet, ref SpDeviInfoData DeviceInfoData, uint Property, uint PropertyRegDataType, StringBuilder PropertyBuffer, uint PropertyBufferSize, IntPtr RequiredSize);
 
 
 
@@ -241,7 +241,7 @@ namespace Hardware
         /// DllImport (setupapi) SetupDiSetClassInstallParams
         /// </summary>
         [DllImport("setupapi.dll")]
-        public static extern bool SetupDiSetClassInstallParams(IntPtr deviceInfoSet, ref SpDeviInfoData deviceInfoData, SpPropChangeParams classInstallParams, int classInstallParamsSize);
+        public static extern bool SetupDiSetClassInstallParams(IntPtr deviceInfoSet, ref SpDeviInfoData deviceInfoData, ref SpPropChangeParams classInstallParams, int classInstallParamsSize);
 
         /// <summary>
         /// DllImport (setupapi) SetupDiCallClassInstaller
@@ -253,7 +253,7 @@ namespace Hardware
         /// DllImport (setupapi) SetupDiEnumDeviceInfo
         /// </summary>
         [DllImport("setupapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
-        public static extern bool SetupDiEnumDeviceInfo(IntPtr lpInfoSet, uint dwIndex, SpDeviInfoData devInfoData);
+        public static extern bool SetupDiEnumDeviceInfo(IntPtr lpInfoSet, uint dwIndex, ref SpDeviInfoData devInfoData);
 
         // for ServiceMain
 

@@ -101,19 +101,18 @@ namespace USB
                 foreach (ManagementObject cpuObject in oReader.Get())
                 {
                     ProcessorInfo info = new ProcessorInfo();
-                    // Any property that is null throws here; the catch below then returns only the
-                    // processors read before it.
-                    info.Name = cpuObject["Name"].ToString();
-                    info.Manufacturer = cpuObject["Manufacturer"].ToString();
-                    info.CurrentVoltage = cpuObject["CurrentVoltage"].ToString();
-                    info.ExtClock = cpuObject["ExtClock"].ToString();
-                    info.L2CacheSize = cpuObject["L2CacheSize"].ToString();
-                    info.Version = cpuObject["Version"].ToString();
-                    info.LoadPercentage = cpuObject["LoadPercentage"].ToString();
-                    info.MaxClockSpeed = cpuObject["MaxClockSpeed"].ToString();
-                    info.CurrentClockSpeed = cpuObject["CurrentClockSpeed"].ToString();
-                    info.AddressWidth = cpuObject["AddressWidth"].ToString();
-                    info.DataWidth = cpuObject["DataWidth"].ToString();
+                    // A property that is null reads as an empty string.
+                    info.Name = Convert.ToString(cpuObject["Name"]);
+                    info.Manufacturer = Convert.ToString(cpuObject["Manufacturer"]);
+                    info.CurrentVoltage = Convert.ToString(cpuObject["CurrentVoltage"]);
+                    info.ExtClock = Convert.ToString(cpuObject["ExtClock"]);
+                    info.L2CacheSize = Convert.ToString(cpuObject["L2CacheSize"]);
+                    info.Version = Convert.ToString(cpuObject["Version"]);
+                    info.LoadPercentage = Convert.ToString(cpuObject["LoadPercentage"]);
+                    info.MaxClockSpeed = Convert.ToString(cpuObject["MaxClockSpeed"]);
+                    info.CurrentClockSpeed = Convert.ToString(cpuObject["CurrentClockSpeed"]);
+                    info.AddressWidth = Convert.ToString(cpuObject["AddressWidth"]);
+                    info.DataWidth = Convert.ToString(cpuObject["DataWidth"]);
                     oRetinfos.Add(info);
                 }
                 oReader.Dispose();

@@ -150,6 +150,10 @@ namespace Evdevan.Utils
                 catch (PlatformNotSupportedException)
                 {
                 }
+                // An append stream has no right to change access rules; the line is written anyway.
+                catch (UnauthorizedAccessException)
+                {
+                }
                 writer = new StreamWriter(stream);
                 writer.WriteLine(outstr);
                 writer.Close();
