@@ -247,10 +247,10 @@ namespace Hardware
             // device that passes both checks.
             for (int i = 0; true; i++)
             {
-                Win32API.SpDeviInfoData devInfoData = new Win32API.SpDeviInfoData();
+                Win32API.SpDevInfoData devInfoData = new Win32API.SpDevInfoData();
                 // SetupAPI requires cbSize to equal the structure size before the call, otherwise
                 // SetupDiEnumDeviceInfo fails.
-                devInfoData.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Win32API.SpDeviInfoData));
+                devInfoData.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Win32API.SpDevInfoData));
                 devInfoData.classGuid = Guid.Empty; // temp  
                 devInfoData.devInst = 0; // temp  
                 devInfoData.reserved = IntPtr.Zero;
@@ -374,24 +374,24 @@ namespace Hardware
             // these waits.
             Sleep(300); //stop sometime, it can let a device go off-line for awhile.  
 
-            Win32API.SpDeviInfoData devInfoData = new Win32API.SpDeviInfoData()
+            Win32API.SpDevInfoData devInfoData = new Win32API.SpDevInfoData()
             {
-                cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Win32API.SpDeviInfoData))
+                cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Win32API.SpDevInfoData))
             };
             // selectedItem is an index into devInfo as enumerated by Reset. The same set must be
             // passed, or a different device is changed.
             if (Win32API.SetupDiEnumDeviceInfo(devInfo, selectedItem, ref devInfoData))
             {
-                Win32API.SpPropChangeParams propChage = new Win32API.SpPropChangeParams();
-                propChage.ClassInstallHeader.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Win32API.SpClassInstallHeader));
-                propChage.ClassInstallHeader.InstallFunction = Win32API.DIF_PROPERTYCHANGE;
+                Win32API.SpPropChangeParams propChange = new Win32API.SpPropChangeParams();
+                propChange.ClassInstallHeader.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Win32API.SpClassInstallHeader));
+                propChange.ClassInstallHeader.InstallFunction = Win32API.DIF_PROPERTYCHANGE;
                 // HwProfile stays 0, which SetupAPI takes as the current hardware profile.
-                propChage.Scope = DICS_FLAG_CONFIGSPECIFIC;
-                propChage.StateChange = enable ? DICS_ENABLE : DICS_DISABLE;
+                propChange.Scope = DICS_FLAG_CONFIGSPECIFIC;
+                propChange.StateChange = enable ? DICS_ENABLE : DICS_DISABLE;
                 // The property-change parameters must be attached to the element before
                 // DIF_PROPERTYCHANGE is invoked. If attaching fails, the installer is never called
                 // and false is returned.
-                if (Win32API.SetupDiSetClassInstallParams(devInfo, ref devInfoData, ref propChage, System.Runtime.InteropServices.Marshal.SizeOf(propChage)))
+                if (Win32API.SetupDiSetClassInstallParams(devInfo, ref devInfoData, ref propChange, System.Runtime.InteropServices.Marshal.SizeOf(propChange)))
                 {
                     oret = Win32API.SetupDiCallClassInstaller(Win32API.DIF_PROPERTYCHANGE, devInfo, ref devInfoData);
                     if (!oret && Logger.DBG)

@@ -66,16 +66,16 @@ namespace Hardware
                 // marshalled size: 8 in a 64-bit process, 4 plus one character in a 32-bit one.
                 deviceInterfaceDetailData.cbSize = (Environment.Is64BitProcess) ? (8) : (4 + Marshal.SystemDefaultCharSize);
 
-                Win32API.SpDeviInfoData pDeviInfoData = new Win32API.SpDeviInfoData();
-                pDeviInfoData.cbSize = Marshal.SizeOf(typeof(Win32API.SpDeviInfoData));
-                pDeviInfoData.classGuid = Guid.Empty;
-                pDeviInfoData.devInst = 0;
-                pDeviInfoData.reserved = IntPtr.Zero;
+                Win32API.SpDevInfoData pDevInfoData = new Win32API.SpDevInfoData();
+                pDevInfoData.cbSize = Marshal.SizeOf(typeof(Win32API.SpDevInfoData));
+                pDevInfoData.classGuid = Guid.Empty;
+                pDevInfoData.devInst = 0;
+                pDevInfoData.reserved = IntPtr.Zero;
 
                 int pDeviceInterfaceDetailDataBufferSize = 2048;
                 int pRequiredSize = 0;
 
-                bool bRet = Win32API.SetupDiGetDeviceInterfaceDetail(h, ref pDeviceInterfaceData, ref deviceInterfaceDetailData, pDeviceInterfaceDetailDataBufferSize, ref pRequiredSize, ref pDeviInfoData);
+                bool bRet = Win32API.SetupDiGetDeviceInterfaceDetail(h, ref pDeviceInterfaceData, ref deviceInterfaceDetailData, pDeviceInterfaceDetailDataBufferSize, ref pRequiredSize, ref pDevInfoData);
                 if (bRet == true)
                 {
                     rootHub.DevicePath = deviceInterfaceDetailData.DevicePath;
@@ -83,16 +83,16 @@ namespace Hardware
                     StringBuilder sb = new StringBuilder() { Capacity = 1000 };
                     // The friendly name is preferred; the device description is used only when no
                     // friendly name is set.
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDeviInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDevInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         rootHub.DeviceDescription = sb.ToString();
                     }
-                    else if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDeviInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    else if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDevInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         rootHub.DeviceDescription = sb.ToString();
                     }
 
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDeviInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(h, ref pDevInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         rootHub.DriverKey = sb.ToString();
                     }
@@ -742,35 +742,35 @@ namespace Hardware
                 return;
             }
 
-            Win32API.SpDeviInfoData pDeviInfoData = new Win32API.SpDeviInfoData();
+            Win32API.SpDevInfoData pDevInfoData = new Win32API.SpDevInfoData();
             StringBuilder sb = new StringBuilder() { Capacity = 1000 };
 
             int index = 0;
             while (true)
             {
-                pDeviInfoData.cbSize = Marshal.SizeOf(typeof(Win32API.SpDeviInfoData));
-                pDeviInfoData.classGuid = Guid.Empty;
-                pDeviInfoData.devInst = 0;
-                pDeviInfoData.reserved = IntPtr.Zero;
+                pDevInfoData.cbSize = Marshal.SizeOf(typeof(Win32API.SpDevInfoData));
+                pDevInfoData.classGuid = Guid.Empty;
+                pDevInfoData.devInst = 0;
+                pDevInfoData.reserved = IntPtr.Zero;
 
-                if (Win32API.SetupDiEnumDeviceInfo(infoSet, index, ref pDeviInfoData) == false)
+                if (Win32API.SetupDiEnumDeviceInfo(infoSet, index, ref pDevInfoData) == false)
                 {
                     break;
                 }
 
-                if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero) &&
+                if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDevInfoData, Win32API.SPDRP_DRIVER, 0, sb, (uint)sb.Capacity, IntPtr.Zero) &&
                     (driverKeyName.Equals(sb.ToString(), StringComparison.CurrentCultureIgnoreCase) == true))
                 {
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDevInfoData, Win32API.SPDRP_FRIENDLYNAME, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         devCore.DeviceDescription = sb.ToString();
                     }
-                    else if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    else if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDevInfoData, Win32API.SPDRP_DEVICEDESC, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         devCore.DeviceDescription = sb.ToString();
                     }
 
-                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDeviInfoData, Win32API.SPDRP_LOCATION_INFORMATION, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
+                    if (Win32API.SetupDiGetDeviceRegistryProperty(infoSet, ref pDevInfoData, Win32API.SPDRP_LOCATION_INFORMATION, 0, sb, (uint)sb.Capacity, IntPtr.Zero))
                     {
                         devCore.LocationInformation = sb.ToString();
                     }
@@ -780,7 +780,7 @@ namespace Hardware
                     StringBuilder mstrPathName = new StringBuilder(nLength);
                     // When the instance ID cannot be read the search ends with the other
                     // properties already set.
-                    if (!Win32API.SetupDiGetDeviceInstanceId(infoSet, ref pDeviInfoData, mstrPathName, nLength, out RegLength))
+                    if (!Win32API.SetupDiGetDeviceInstanceId(infoSet, ref pDevInfoData, mstrPathName, nLength, out RegLength))
                     {
                         break;
                     }

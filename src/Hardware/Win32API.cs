@@ -178,7 +178,7 @@ namespace Hardware
         /// DllImport (setupapi) SetupDiGetDeviceRegistryProperty
         /// </summary>
         [DllImport("setupapi.dll", SetLastError = true)]
-        public static extern bool SetupDiGetDeviceRegistryProperty(IntPtr lpInfoSet, ref SpDeviInfoData DeviceInfoData, uint Property, uint PropertyRegDataType, StringBuilder PropertyBuffer, uint PropertyBufferSize, IntPtr RequiredSize);
+        public static extern bool SetupDiGetDeviceRegistryProperty(IntPtr lpInfoSet, ref SpDevInfoData DeviceInfoData, uint Property, uint PropertyRegDataType, StringBuilder PropertyBuffer, uint PropertyBufferSize, IntPtr RequiredSize);
 
 
 
@@ -186,7 +186,7 @@ namespace Hardware
         /// DllImport (setupapi) SetupDiGetDeviceRegistryProperty
         /// </summary>
         [DllImport("setupapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
-        public static extern Boolean SetupDiGetDeviceRegistryProperty(IntPtr DeviceInfoSet, ref SpDeviInfoData DeviceInfoData,
+        public static extern Boolean SetupDiGetDeviceRegistryProperty(IntPtr DeviceInfoSet, ref SpDevInfoData DeviceInfoData,
                                             Int32 iProperty, ref Int32 PropertyRegDataType, IntPtr PropertyBuffer,
                                             Int32 PropertyBufferSize, ref Int32 RequiredSize);
 
@@ -215,7 +215,7 @@ namespace Hardware
                 ref SpDeviceInterfaceDetailData deviceInterfaceDetailData, //SP_DEVICE_INTERFACE_DETAIL_DATA
                 Int32 deviceInterfaceDetailDataSize, //DWORD
                 ref Int32 requiredSize, //PDWORD
-                ref SpDeviInfoData deviceInfoData //SP_DEVINFO_DATA
+                ref SpDevInfoData deviceInfoData //SP_DEVINFO_DATA
 );
 
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
@@ -223,14 +223,14 @@ namespace Hardware
         (
             IntPtr deviceInfoSet,
             Int32 memberIndex,
-            ref SpDeviInfoData deviceInfoData
+            ref SpDevInfoData deviceInfoData
         );
 
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern Boolean SetupDiGetDeviceInstanceId
         (
                 IntPtr deviceInfoSet,
-                ref SpDeviInfoData deviceInfoData,
+                ref SpDevInfoData deviceInfoData,
                 StringBuilder deviceInstanceId,
                 Int32 deviceInstanceIdSize,
                 out Int32 requiredSize
@@ -241,19 +241,19 @@ namespace Hardware
         /// DllImport (setupapi) SetupDiSetClassInstallParams
         /// </summary>
         [DllImport("setupapi.dll")]
-        public static extern bool SetupDiSetClassInstallParams(IntPtr deviceInfoSet, ref SpDeviInfoData deviceInfoData, ref SpPropChangeParams classInstallParams, int classInstallParamsSize);
+        public static extern bool SetupDiSetClassInstallParams(IntPtr deviceInfoSet, ref SpDevInfoData deviceInfoData, ref SpPropChangeParams classInstallParams, int classInstallParamsSize);
 
         /// <summary>
         /// DllImport (setupapi) SetupDiCallClassInstaller
         /// </summary>
         [DllImport("setupapi.dll")]
-        public static extern bool SetupDiCallClassInstaller(int installFunction, IntPtr deviceInfoSet, ref SpDeviInfoData deviceInfoData);
+        public static extern bool SetupDiCallClassInstaller(int installFunction, IntPtr deviceInfoSet, ref SpDevInfoData deviceInfoData);
 
         /// <summary>
         /// DllImport (setupapi) SetupDiEnumDeviceInfo
         /// </summary>
         [DllImport("setupapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
-        public static extern bool SetupDiEnumDeviceInfo(IntPtr lpInfoSet, uint dwIndex, ref SpDeviInfoData devInfoData);
+        public static extern bool SetupDiEnumDeviceInfo(IntPtr lpInfoSet, uint dwIndex, ref SpDevInfoData devInfoData);
 
         // for ServiceMain
 
@@ -340,7 +340,7 @@ namespace Hardware
 
 
         [StructLayout(LayoutKind.Sequential)]
-        public struct SpDeviInfoData
+        public struct SpDevInfoData
         {
             public int cbSize;
             public Guid classGuid;
