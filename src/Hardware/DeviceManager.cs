@@ -429,18 +429,18 @@ namespace Hardware
         /// <param name="name"></param>
         /// <param name="callback"></param>
         /// <returns></returns>
-        public static nint RegisterServiceCtrlHandler(string name, Win32API.ServiceControlHandlerEx callback)
+        public static IntPtr RegisterServiceCtrlHandler(string name, Win32API.ServiceControlHandlerEx callback)
         {
             Logger.Dbg(TAG, $"RegisterServiceCtrlHandler enter|name={name}, callback={callback}");
 
-            nint oret = IntPtr.Zero;
+            IntPtr oret = IntPtr.Zero;
             try
             {
                 // The delegate is handed to native code. The caller must keep a reference to it
                 // for as long as the service runs, or the garbage collector can free it. On an
                 // exception, the error is logged and IntPtr.Zero is returned.
                 oret = Win32API.RegisterServiceCtrlHandlerEx(name, callback, IntPtr.Zero);
-                if ((Environment.Is64BitOperatingSystem ? ((IntPtr)oret).ToInt64() : ((IntPtr)oret).ToInt32()) == 0)
+                if ((Environment.Is64BitOperatingSystem ? oret.ToInt64() : oret.ToInt32()) == 0)
                 {
                     if (Logger.DBG)
                     {
@@ -464,11 +464,11 @@ namespace Hardware
         /// </summary>
         /// <param name="sshStatusHandle"></param>
         /// <returns></returns>
-        static public nint RegisterDeviceNotification(nint sshStatusHandle)
+        static public IntPtr RegisterDeviceNotification(IntPtr sshStatusHandle)
         {
             Logger.Dbg(TAG, $"RegisterDeviceNotification enter|sshStatusHandle={sshStatusHandle}");
 
-            System.IntPtr oret = IntPtr.Zero;
+            IntPtr oret = IntPtr.Zero;
             try
             {
                 // Filter for device interface notifications. The class GUID is left empty because
@@ -499,7 +499,7 @@ namespace Hardware
 
             return oret;
         }
-        static public void UnregisterNotification(nint hDevNotify)
+        static public void UnregisterNotification(IntPtr hDevNotify)
         {
             Logger.Dbg(TAG, $"UnregisterNotification enter|hDevNotify={hDevNotify}");
 
@@ -521,7 +521,7 @@ namespace Hardware
         /// <param name="handle"></param>
         /// <param name="status"></param>
         /// <returns></returns>
-        public static bool QueryServiceStatus(nint handle, ref Win32API.ServiceStatus status)
+        public static bool QueryServiceStatus(IntPtr handle, ref Win32API.ServiceStatus status)
         {
             Logger.Dbg(TAG, $"QueryServiceStatus enter|handle={handle}, status={status}");
 
@@ -546,7 +546,7 @@ namespace Hardware
         /// <param name="handle"></param>
         /// <param name="status"></param>
         /// <returns></returns>
-        public static bool SetServiceStatus(nint handle, ref Win32API.ServiceStatus status)
+        public static bool SetServiceStatus(IntPtr handle, ref Win32API.ServiceStatus status)
         {
             Logger.Dbg(TAG, $"SetServiceStatus enter|handle={handle}, status={status}");
 
