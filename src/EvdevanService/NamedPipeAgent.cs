@@ -165,7 +165,7 @@ namespace EvdevanService
         private static readonly int     MESSAGE_LOC_CMDAPI = 8;
         private static readonly int     MESSAGE_LOC_CMDLEN = 12;
 
-        private static readonly byte    MagicNumber = (byte)0xAA;
+        private static readonly byte    MagicNumber = 0xAA;
         private static readonly int     API_UsbSoftReset = 1;
         private static readonly int     API_UsbHardReset = 2;
         private static readonly int     API_GetUsbStatus = 3;
@@ -697,7 +697,7 @@ namespace EvdevanService
                 DstData[MESSAGE_LOC_MAGIC1] = MagicNumber;
                 DstData[MESSAGE_LOC_MSGTYPE] = 1;
                 DstData[MESSAGE_LOC_DATTYPE] = (Byte)dattype;
-                Array.Copy(msgBuf, 4, DstData, MESSAGE_LOC_CMDIDX, 4);
+                Array.Copy(msgBuf, MESSAGE_LOC_CMDIDX, DstData, MESSAGE_LOC_CMDIDX, 4);
                 SetUInt(api, DstData, MESSAGE_LOC_CMDAPI, 4);
                 SetUInt(SrcData.Length + 4, DstData, MESSAGE_LOC_CMDLEN, 4);
                 Array.Copy(SrcData, 0, DstData, MESSAGE_HEAD_SIZE, SrcData.Length);

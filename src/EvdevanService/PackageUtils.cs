@@ -54,8 +54,8 @@ namespace EvdevanService
             // length 0x02 with payload 0x10 0x20 gives XOR 0x32, stored inverted as 0xCD.
             byte checkSum = GeneratingCheckSum(packageBuffer, MagicNumberSize, (packageOffset - MagicNumberSize));
             packageBuffer[packageOffset] = checkSum;
-            packageOffset += 1;
-            packageCount -= 1;
+            packageOffset += CheckSumSize;
+            packageCount -= CheckSumSize;
 
             return packageBuffer;
         }
@@ -100,7 +100,7 @@ namespace EvdevanService
         /// </summary>
         public static byte[] ParsePackage(byte[] packageBuffer, int packageOffset, int packageCount)
         {
-            int lengthSize = PackageUtils.GetLengthSize(packageBuffer[packageOffset + 1]);
+            int lengthSize = PackageUtils.GetLengthSize(packageBuffer[packageOffset + PackageUtils.MagicNumberSize]);
 
             int dataSize = packageCount - PackageUtils.MagicNumberSize - lengthSize - PackageUtils.CheckSumSize;
             byte[] dataBuffer = new byte[dataSize];

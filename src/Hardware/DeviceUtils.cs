@@ -403,9 +403,9 @@ namespace Hardware
                         Logger.Dbg(TAG, "CreateDevCore debug|InterfaceSubClass" +
                         ", ptr=" + ptrUsbConfigurationDescriptor);
                     }
-                    // HID descriptors are read only for interface class 3, which carries one
-                    // whatever its bInterfaceSubClass (0 unless it is a boot device).
-                    for (int isci = 0; usbInterfaceDescriptor.bInterfaceClass == 3 && isci < 1 && FitsInBuffer(ptrUsbConfigurationDescriptor, typeof(Win32API.HidDescriptor), dataEnd); isci++)
+                    // HID descriptors are read only for the HID interface class (3), which carries
+                    // one whatever its bInterfaceSubClass (0 unless it is a boot device).
+                    for (int isci = 0; usbInterfaceDescriptor.bInterfaceClass == (byte)Win32API.UsbDeviceClass.HID && isci < 1 && FitsInBuffer(ptrUsbConfigurationDescriptor, typeof(Win32API.HidDescriptor), dataEnd); isci++)
                     {
                         if (Logger.DBG)
                         {

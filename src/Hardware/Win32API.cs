@@ -7,7 +7,7 @@ namespace Hardware
     public class Win32API
     {
         #region "Constants"
-        public static readonly int CR_SUCCESS = (int)0;
+        public static readonly int CR_SUCCESS = 0;
         
         #region "Registry Keys"
         public static readonly uint SPDRP_DEVICEDESC = 0x00000000;
