@@ -1165,7 +1165,7 @@ namespace EvdevanService
             {
                 if (dev.InterfaceDescriptor.Any())
                 {
-                    if (dev is Hardware.UsbDevice dev1)
+                    if (dev is Hardware.UsbDevice)
                     {
                         if (string.IsNullOrEmpty(dev.DriverKey))
                         {
@@ -1192,7 +1192,7 @@ namespace EvdevanService
                 }
                 else
                 {
-                    if (dev is Hardware.UsbDevice UsbDevice)
+                    if (dev is Hardware.UsbDevice)
                     {
                         if (string.IsNullOrEmpty(dev.DriverKey))
                         {
@@ -1205,7 +1205,7 @@ namespace EvdevanService
                             status = Const.ERROR;
                         }
                     }
-                    else if (dev is Hardware.UsbHub usbHub)
+                    else if (dev is Hardware.UsbHub)
                     {
                         status = Const.NORMAL;
                     }

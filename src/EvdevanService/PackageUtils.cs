@@ -108,8 +108,7 @@ namespace EvdevanService
             if (dataSize > 0)
             {
                 int sourceOffset = packageOffset + PackageUtils.MagicNumberSize + lengthSize;
-                int count = dataSize;
-                Buffer.BlockCopy(packageBuffer, sourceOffset, dataBuffer, 0, count);
+                Buffer.BlockCopy(packageBuffer, sourceOffset, dataBuffer, 0, dataSize);
             }
 
             return dataBuffer;
@@ -141,8 +140,7 @@ namespace EvdevanService
             byte[] ba8Len = new byte[8];
             for (int i = 0; i < 8; i++)
             {
-                byte b = (byte)((len >> (i * 8)) & 0xFF);
-                ba8Len[8 - i - 1] = b;
+                ba8Len[8 - i - 1] = (byte)((len >> (i * 8)) & 0xFF);
             }
 
             int realLenSize = 0;
@@ -159,10 +157,7 @@ namespace EvdevanService
             baLen[0] = (byte)(0x80 | realLenSize);
             for (int i = 0; i < realLenSize; i++)
             {
-                int s = 8 - realLenSize + i;
-                int d = 1 + i;
-                byte v = ba8Len[s];
-                baLen[d] = v;
+                baLen[1 + i] = ba8Len[8 - realLenSize + i];
             }
 
             return baLen;
@@ -186,9 +181,8 @@ namespace EvdevanService
             ulong len = 0;
             for (int i = 0; i < lenSize; i++)
             {
-                ulong u = baLen[offset + 1 + i] & (0xFFUL);
                 // Builds the value big-endian. Example: 0x01 0x2C gives (0x01 << 8) | 0x2C = 300.
-                len = (len << 8) | u;
+                len = (len << 8) | baLen[offset + 1 + i];
             }
 
             return len;
@@ -228,20 +222,20 @@ namespace EvdevanService
         //
         public static void Test()
         {
-            Check((ulong)0);
-            Check((ulong)1);
-            Check((ulong)127);
-            Check((ulong)128);
-            Check((ulong)129);
+            Check(0);
+            Check(1);
+            Check(127);
+            Check(128);
+            Check(129);
             // Each value adds one more significant byte, so every multi-byte length-field size
             // from 1 to 8 bytes gets a round-trip check.
-            Check((ulong)258);
-            Check((ulong)66051);
-            Check((ulong)16909060);
-            Check((ulong)4328719365);
-            Check((ulong)1108152157446);
-            Check((ulong)283686952306183);
-            Check((ulong)72623859790382856);
+            Check(258);
+            Check(66051);
+            Check(16909060);
+            Check(4328719365);
+            Check(1108152157446);
+            Check(283686952306183);
+            Check(72623859790382856);
 
             // The last byte is overwritten with the computed checksum before verification, so its
             // initial value does not matter.
@@ -256,8 +250,7 @@ namespace EvdevanService
 
         private static void Check(ulong src)
         {
-            byte[] bytes = null;
-            bytes = PackageUtils.LengthToBytes(src);
+            byte[] bytes = PackageUtils.LengthToBytes(src);
             if (PackageUtils.BytesToLength(bytes, 0, bytes.Length) != src)
             {
                 Console.WriteLine("Error");

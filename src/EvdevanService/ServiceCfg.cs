@@ -47,7 +47,7 @@ namespace EvdevanService
             {// IIC
                 // Prints the address as four hex digits, so address 80 prints "0x0050".
                 sret += ", Address:0x" + Address.ToString("X04");
-                sret += ", Speed:" + Speed.ToString(); ;
+                sret += ", Speed:" + Speed.ToString();
             }
 
             return sret;
@@ -87,7 +87,7 @@ namespace EvdevanService
             else if (Type == CommType.IIC)
             {// IIC
                 sret += ", Address:0x" + Address.ToString("X04");
-                sret += ", Speed:" + Speed.ToString(); ;
+                sret += ", Speed:" + Speed.ToString();
             }
 
             return sret;

@@ -24,9 +24,7 @@ namespace EvdevanService
 
             for (int i = 0; i < count && (offset + i) < buffer.Length; i++)
             {
-                string hex = buffer[offset + i].ToString("x02");
-                var concatStr = ((sb.Length > 0) ? " " : "") + hex;
-                sb.Append(concatStr);
+                sb.Append(((sb.Length > 0) ? " " : "") + buffer[offset + i].ToString("x02"));
             }
 
             return sb.ToString();
@@ -42,9 +40,7 @@ namespace EvdevanService
 
             for (int i = 0; i < count && (offset + i) < buffer.Length; i++)
             {
-                string hex = buffer[offset + i].ToString("x02");
-                var concatStr = ((sb.Length > 0) ? " " : "") + hex;
-                sb.Append(concatStr);
+                sb.Append(((sb.Length > 0) ? " " : "") + buffer[offset + i].ToString("x02"));
             }
 
             return sb.ToString();
@@ -56,9 +52,7 @@ namespace EvdevanService
 
             for (int i = 0; i < count && (offset + i) < buffer.Length; i++)
             {
-                string hex = buffer[offset + i].ToString("x02");
-                var concatStr = ((sb.Length > 0) ? " " : "") + hex;
-                sb.Append(concatStr);
+                sb.Append(((sb.Length > 0) ? " " : "") + buffer[offset + i].ToString("x02"));
             }
 
             return sb.ToString();

@@ -49,8 +49,7 @@ namespace WcfService
 
             m_oMessageProperties = OperationContext.Current.IncomingMessageProperties;
 
-            IServiceCallback oCallback = OperationContext.Current.GetCallbackChannel<IServiceCallback>();
-            m_oCallback = oCallback;
+            m_oCallback = OperationContext.Current.GetCallbackChannel<IServiceCallback>();
 
             // Registers this session with the shared service. Dispose undoes this.
             m_iCallIndex = EvdevanService.EvdevanService.GetInstance().AttachClient(this);
