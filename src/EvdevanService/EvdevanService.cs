@@ -658,12 +658,12 @@ namespace EvdevanService
             // The result is the first two reply bytes, big-endian. For example, bytes 0x01 and
             // 0x02 give 0x0102. Only MCU_ERR_SUCCESS and MCU_ERR_UNSUPPORTED map to app codes;
             // every other value returns -1.
-            ushort height = (ushort)(buffer[offset] & 0xFF);
+            ushort high = (ushort)(buffer[offset] & 0xFF);
             ushort low = (ushort)(buffer[offset + 1] & 0xFF);
             int result = ((((buffer[offset] & 0xFF) << 8) | (buffer[offset + 1] & 0xFF)) & 0Xffff);
             if (Logger.DBG)
             {
-                Logger.Dbg(TAG, "GetCommandResult debug|result=" + result + "(" + result.ToString("x04") + ")" + ", heigth=" + height.ToString("x02") + ", low=" + low.ToString("x02"));
+                Logger.Dbg(TAG, "GetCommandResult debug|result=" + result + "(" + result.ToString("x04") + ")" + ", heigth=" + high.ToString("x02") + ", low=" + low.ToString("x02"));
             }
             if (result == Const.MCU_ERR_SUCCESS)
             {

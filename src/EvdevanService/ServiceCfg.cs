@@ -445,7 +445,7 @@ namespace EvdevanService
                             // An ArgumentOutOfRangeException is rethrown by the catch below. An
                             // unknown controller id therefore fails the whole load instead of
                             // returning null.
-                            throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Find, string.Format(Res.Res.ExceptionMessage_Find_NoFindMcu, uCfg.Mcu));
+                            throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Find, string.Format(Res.Res.ExceptionMessage_Find_NoFindMcu, uCfg.Mcu));
                         }
                     }
                     //解析LED端口依赖的MCU配置对象
@@ -458,7 +458,7 @@ namespace EvdevanService
                         }
                         else
                         {
-                            throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Find, string.Format(Res.Res.ExceptionMessage_Find_NoFindMcu, lCfg.Mcu));
+                            throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Find, string.Format(Res.Res.ExceptionMessage_Find_NoFindMcu, lCfg.Mcu));
                         }
                     }
                     ocfg = cfg;
@@ -521,7 +521,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
                     }
                 }
                 else if ("SerialPort".Equals(xmlNode2.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -545,12 +545,12 @@ namespace EvdevanService
                                 }
                                 else
                                 {
-                                    throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
+                                    throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
                                 }
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("Speed".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -564,7 +564,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("DataBits".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -576,7 +576,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_DataBits, string.Format(Res.Res.ExceptionMessage_DataBits_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_DataBits, string.Format(Res.Res.ExceptionMessage_DataBits_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("StopBits".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -602,7 +602,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_StopBits, string.Format(Res.Res.ExceptionMessage_StopBits_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_StopBits, string.Format(Res.Res.ExceptionMessage_StopBits_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("CheckBits".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -631,7 +631,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Parity, string.Format(Res.Res.ExceptionMessage_Parity_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Parity, string.Format(Res.Res.ExceptionMessage_Parity_Error, xmlNode3.InnerText));
                             }
                         }
                     }
@@ -657,7 +657,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
                             }
                         }
                     }
@@ -669,7 +669,7 @@ namespace EvdevanService
             if (cfg.McuCfgDict.ContainsKey(mcu.Id))
             {
                 Logger.Err(TAG, "ParseMcuNode error|" + "find dup McuCfg, id=" + mcu.Id);
-                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindMcu, mcu.Id));
+                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindMcu, mcu.Id));
             }
             else
             {
@@ -692,7 +692,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
                     }
                 }
                 else if ("SerialPort".Equals(xmlNode2.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -712,12 +712,12 @@ namespace EvdevanService
                                 }
                                 else
                                 {
-                                    throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
+                                    throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
                                 }
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Name, string.Format(Res.Res.ExceptionMessage_Name_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("Speed".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -729,7 +729,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("DataBits".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -741,7 +741,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_DataBits, string.Format(Res.Res.ExceptionMessage_DataBits_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_DataBits, string.Format(Res.Res.ExceptionMessage_DataBits_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("StopBits".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -767,7 +767,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_StopBits, string.Format(Res.Res.ExceptionMessage_StopBits_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_StopBits, string.Format(Res.Res.ExceptionMessage_StopBits_Error, xmlNode3.InnerText));
                             }
                         }
                         else if ("CheckBits".Equals(xmlNode3.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -796,7 +796,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Parity, string.Format(Res.Res.ExceptionMessage_Parity_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Parity, string.Format(Res.Res.ExceptionMessage_Parity_Error, xmlNode3.InnerText));
                             }
                         }
                     }
@@ -819,7 +819,7 @@ namespace EvdevanService
                             }
                             else
                             {
-                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
+                                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Speed, string.Format(Res.Res.ExceptionMessage_Speed_Error, xmlNode3.InnerText));
                             }
                         }
                     }
@@ -831,7 +831,7 @@ namespace EvdevanService
             if (cfg.AmtCfgDict.ContainsKey(amt.Id))
             {
                 Logger.Err(TAG, "ParseAmtNode error|" + "find dup AmtCfg, id=" + amt.Id);
-                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindAmt, amt.Id));
+                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindAmt, amt.Id));
             }
             else
             {
@@ -854,7 +854,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
                     }
                 }
                 else if ("MCU".Equals(xmlNode2.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -868,7 +868,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_MCU, string.Format(Res.Res.ExceptionMessage_MCU_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_MCU, string.Format(Res.Res.ExceptionMessage_MCU_Error, xmlNode2.InnerText));
                     }
                 }
                 else if ("PIN".Equals(xmlNode2.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -881,7 +881,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_PIN, string.Format(Res.Res.ExceptionMessage_PIN_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_PIN, string.Format(Res.Res.ExceptionMessage_PIN_Error, xmlNode2.InnerText));
                     }
                 }
                 else if ("PhysicalPath".Equals(xmlNode2.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -901,7 +901,7 @@ namespace EvdevanService
                     // A path made only of quotes or blanks is rejected, the same as an empty one.
                     if (string.IsNullOrEmpty(usb.PhysicalPath))
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_PhysicalPath, string.Format(Res.Res.ExceptionMessage_PhysicalPath_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_PhysicalPath, string.Format(Res.Res.ExceptionMessage_PhysicalPath_Error, xmlNode2.InnerText));
                     }
                 }
             }
@@ -911,7 +911,7 @@ namespace EvdevanService
             if (cfg.UsbCfgDictById.ContainsKey(usb.Id))
             {
                 Logger.Err(TAG, "ParseUsbNode error|" + "find dup UsbCfg, id=" + usb.Id);
-                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindUsb, usb.Id));
+                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindUsb, usb.Id));
             }
             else
             {
@@ -922,7 +922,7 @@ namespace EvdevanService
             if (cfg.UsbCfgDictByPortChain.ContainsKey(usb.PhysicalPath))
             {
                 Logger.Err(TAG, "ParseUsbNode error|" + "find dup USB PhysicalPath, PhysicalPath=" + usb.PhysicalPath);
-                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindUsbPhysicalPath, usb.PhysicalPath));
+                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindUsbPhysicalPath, usb.PhysicalPath));
             }
             else
             {
@@ -945,7 +945,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_ID, string.Format(Res.Res.ExceptionMessage_ID_Error, xmlNode2.InnerText));
                     }
                 }
                 else if ("MCU".Equals(xmlNode2.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -958,7 +958,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_MCU, string.Format(Res.Res.ExceptionMessage_MCU_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_MCU, string.Format(Res.Res.ExceptionMessage_MCU_Error, xmlNode2.InnerText));
                     }
                 }
                 else if ("PIN".Equals(xmlNode2.Name, StringComparison.CurrentCultureIgnoreCase))
@@ -971,7 +971,7 @@ namespace EvdevanService
                     }
                     else
                     {
-                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_PIN, string.Format(Res.Res.ExceptionMessage_PIN_Error, xmlNode2.InnerText));
+                        throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_PIN, string.Format(Res.Res.ExceptionMessage_PIN_Error, xmlNode2.InnerText));
                     }
                 }
             }
@@ -979,7 +979,7 @@ namespace EvdevanService
             if (cfg.LedCfgDict.ContainsKey(led.Id))
             {
                 Logger.Err(TAG, "ParseLedNode error|" + "find dup LedCfg, id=" + led.Id);
-                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParaMame_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindLed, led.Id));
+                throw new ArgumentOutOfRangeException(Res.Res.ExceptionParamName_Repeated, string.Format(Res.Res.ExceptionMessage_Repeated_FindLed, led.Id));
             }
             else
             {

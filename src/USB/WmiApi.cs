@@ -73,8 +73,8 @@ namespace USB
                 }
                 // A processor counts as Intel only if both the name prefix and the manufacturer
                 // string match.
-                bool bit = info.Name.StartsWith("Intel(R)") && info.Manufacturer.Contains("GenuineIntel");
-                if (bIntel == bit)
+                bool bIntelProcessor = info.Name.StartsWith("Intel(R)") && info.Manufacturer.Contains("GenuineIntel");
+                if (bIntel == bIntelProcessor)
                 {
                     oRetinfos.Add(info);
                 }

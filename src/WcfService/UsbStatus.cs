@@ -247,19 +247,19 @@ namespace WcfService
             string sret = string.Empty;
             if (status == Const.NORMAL)
             {
-                sret = Res.Res.UsbStausNormal;
+                sret = Res.Res.UsbStatusNormal;
             }
             else if (status == Const.ERROR)
             {
-                sret = Res.Res.UsbStausError;
+                sret = Res.Res.UsbStatusError;
             }
             else if (status == Const.INVALID)
             {
-                sret = Res.Res.UsbStausInvalid;
+                sret = Res.Res.UsbStatusInvalid;
             }
             else
             {
-                sret = Res.Res.UsbStausUnknown;
+                sret = Res.Res.UsbStatusUnknown;
             }
 
             return sret;

@@ -4,7 +4,7 @@ namespace Evdevan.Utils
 {
     public class WinAppLogger
     {
-        private static EventLog m_sEventLog;
+        private static EventLog m_oEventLog;
 
         /// <summary>
         /// Creating a source needs administrative rights; the empty log name lets the system pick
@@ -16,7 +16,7 @@ namespace Evdevan.Utils
             {
                 EventLog.CreateEventSource(sourceName, string.Empty);
             }
-            m_sEventLog = new EventLog(string.Empty) { Source = sourceName };
+            m_oEventLog = new EventLog(string.Empty) { Source = sourceName };
         }
 
         public static void Info(string tag, string str)
@@ -40,9 +40,9 @@ namespace Evdevan.Utils
         private static void Write(string tag, string str, EventLogEntryType type)
         {
             string msg = tag + ":\n" + str;
-            if (m_sEventLog != null)
+            if (m_oEventLog != null)
             {
-                m_sEventLog.WriteEntry(msg, type);
+                m_oEventLog.WriteEntry(msg, type);
             }
         }
     }
