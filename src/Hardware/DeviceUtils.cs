@@ -533,7 +533,7 @@ namespace Hardware
         /// <returns>The DevCore info.</returns>  
         private static string GetDevCoreInfoByInfoId(IntPtr handle, int adapterNumber, int infoId)
         {
-            string infoInfo = String.Empty;
+            string infoString = String.Empty;
             uint nBytes = 2048;
 
             Win32API.UsbDescriptorRequest stringDescReq = new Win32API.UsbDescriptorRequest();
@@ -556,7 +556,7 @@ namespace Hardware
                 Int64 offset = (Environment.Is64BitOperatingSystem) ? (requestIntPtr.ToInt64()) : (requestIntPtr.ToInt32());
                 IntPtr ptrUsbStringDescriptor = new IntPtr(offset + Marshal.SizeOf(stringDescReq));
                 Win32API.UsbStringDescriptor stringDesc = (Win32API.UsbStringDescriptor)Marshal.PtrToStructure(ptrUsbStringDescriptor, typeof(Win32API.UsbStringDescriptor));
-                infoInfo = stringDesc.bString;
+                infoString = stringDesc.bString;
             }
             else
             {
@@ -567,7 +567,7 @@ namespace Hardware
 
             Marshal.FreeHGlobal(requestIntPtr);
 
-            return infoInfo;
+            return infoString;
         }
 
         private static void SetDeviceConnectionInfoEx(DeviceCore dev)
