@@ -21,11 +21,6 @@ namespace Hardware
         /// </summary>
         private static List<HostController> m_oHostController = new List<HostController>();
 
-        private const int DICS_ENABLE = 1;
-        private const int DICS_DISABLE = 2;
-        private const int DICS_FLAG_CONFIGSPECIFIC = 2;
-        private const int DBT_DEVTYP_DEVICEINTERFACE = 5;
-
         /// <summary>
         /// 根据端口链路取USB设备
         /// </summary>
@@ -386,8 +381,8 @@ namespace Hardware
                 propChange.ClassInstallHeader.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Win32API.SpClassInstallHeader));
                 propChange.ClassInstallHeader.InstallFunction = Win32API.DIF_PROPERTYCHANGE;
                 // HwProfile stays 0, which SetupAPI takes as the current hardware profile.
-                propChange.Scope = DICS_FLAG_CONFIGSPECIFIC;
-                propChange.StateChange = enable ? DICS_ENABLE : DICS_DISABLE;
+                propChange.Scope = Win32API.DICS_FLAG_CONFIGSPECIFIC;
+                propChange.StateChange = enable ? Win32API.DICS_ENABLE : Win32API.DICS_DISABLE;
                 // The property-change parameters must be attached to the element before
                 // DIF_PROPERTYCHANGE is invoked. If attaching fails, the installer is never called
                 // and false is returned.
@@ -476,11 +471,11 @@ namespace Hardware
                 Win32API.DEV_BROADCAST_DEVICEINTERFACE DBI = new Win32API.DEV_BROADCAST_DEVICEINTERFACE();
                 DBI.dbcc_size = System.Runtime.InteropServices.Marshal.SizeOf(DBI);
                 DBI.dbcc_reserved = 0;
-                DBI.dbcc_devicetype = DBT_DEVTYP_DEVICEINTERFACE;
+                DBI.dbcc_devicetype = Win32API.DBT_DEVTYP_DEVICEINTERFACE;
                 // The flags argument reuses the value 5. As notification flags this is
                 // DEVICE_NOTIFY_SERVICE_HANDLE (1) plus DEVICE_NOTIFY_ALL_INTERFACE_CLASSES (4),
                 // so the handle must be a service status handle, not a window.
-                oret = Win32API.RegisterDeviceNotification(sshStatusHandle, DBI, DBT_DEVTYP_DEVICEINTERFACE);
+                oret = Win32API.RegisterDeviceNotification(sshStatusHandle, DBI, Win32API.DBT_DEVTYP_DEVICEINTERFACE);
                 if ((Environment.Is64BitOperatingSystem ? oret.ToInt64() : oret.ToInt32()) == 0)
                 {
                     if (Logger.DBG)
